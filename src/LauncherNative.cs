@@ -99,7 +99,7 @@ public sealed class OfflinePayloadHandler:HttpMessageHandler {
  protected override System.Threading.Tasks.Task<HttpResponseMessage> SendAsync(HttpRequestMessage request,System.Threading.CancellationToken token){
   // A request that is already cancelled throws before any validation or file access.
   token.ThrowIfCancellationRequested();
-  if(request.Method!=HttpMethod.Get||request.RequestUri.GetLeftPart(UriPartial.Authority)!="https://downloads.rensarel.example"||request.RequestUri.Query.Length!=0)throw new InvalidDataException("Invalid offline request");
+  if(request.Method!=HttpMethod.Get||request.RequestUri.GetLeftPart(UriPartial.Authority)!=UpdateEngine.Origin||request.RequestUri.Query.Length!=0)throw new InvalidDataException("Invalid offline request");
   string requestPath=request.RequestUri.AbsolutePath, rel;
   // Only three path shapes are served: the manifest, its signature, and a blob named by exactly 64
   // lowercase hex characters. Anything else throws before the file system is touched, so a request

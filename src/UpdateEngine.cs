@@ -15,11 +15,12 @@ namespace GalleDex
   public Release Current{get;private set;}
   public string Root{get;private set;}
   public bool Ready{get;private set;}
-  public UpdateEngine(string root,string publicKey,IProgress<UpdateProgress> receiver)
+  // Redirects are turned off, so every request must be answered by the URL it was sent to.
+  public UpdateEngine(string root,string publicKey,IProgress<UpdateProgress> receiver):this(root,publicKey,receiver,new HttpClientHandler{AllowAutoRedirect=false,AutomaticDecompression=DecompressionMethods.None,UseCookies=false}){}
+  internal UpdateEngine(string root,string publicKey,IProgress<UpdateProgress> receiver,HttpMessageHandler handler)
   {
    Root=Path.GetFullPath(root);Integrity.RejectReparse(Root);key=publicKey;progress=receiver;ServicePointManager.SecurityProtocol=System.Net.SecurityProtocolType.Tls12;
-   // Redirects are turned off, so every request must be answered by the URL it was sent to.
-   http=new HttpClient(new HttpClientHandler{AllowAutoRedirect=false,AutomaticDecompression=DecompressionMethods.None,UseCookies=false});
+   http=new HttpClient(handler);
    http.Timeout=TimeSpan.FromMinutes(30);http.DefaultRequestHeaders.UserAgent.ParseAdd("GalleDex/1.0.166");
   }
   public void Dispose(){http.Dispose();}
