@@ -34,7 +34,7 @@ public sealed class LauncherForm : Form {
         Set(Add(new GoldButton(), 620, 20, 190, 30), "Crear una cuenta ↗", "Create an account ↗").Click += delegate { Open("https://rensarel.example/register"); };
         Languages = Add(new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = Night, ForeColor = Ink }, 820, 24, 120, 24); Languages.Items.AddRange(LocalText.Names); Languages.SelectedIndex = Array.IndexOf(LocalText.Codes, LocalText.Effective(language));
         Languages.SelectedIndexChanged += delegate { this.language = LocalText.Codes[Languages.SelectedIndex]; foreach (Control control in Controls) { var text = control.Tag as string[]; if (text != null) control.Text = text[2] + LocalText.Translate(this.language, text[0], text[1]) + text[3]; } Settings.Text = ConfigText.Get(this.language, 0); };
-        Set(Status = Add(new Label { Font = new Font("Segoe UI", 11, FontStyle.Bold) }, 48, 424, 560, 26), "Prepárate para tu próxima aventura.", "Prepare for your next adventure.");
+        Set(Status = Add(new Label { Font = new Font("Segoe UI", 11, FontStyle.Bold), TextAlign = ContentAlignment.BottomLeft }, 48, 398, 560, 52), "Prepárate para tu próxima aventura.", "Prepare for your next adventure.");
         bar = Add(new ProgressBar { Maximum = 1000 }, 48, 456, 560, 12); Detail = Add(new Label { ForeColor = Gold }, 48, 474, 560, 22); Folder = Add(new Label(), 48, 548, 560, 22);
         Set(Main = Add(new GoldButton { Accent = true, Font = new Font("Segoe UI", 14, FontStyle.Bold) }, 640, 420, 272, 56), "INSTALAR Y JUGAR", "INSTALL & PLAY"); Main.Click += MainClick;
         Set(Change = Add(new GoldButton(), 640, 490, 150, 34), "Cambiar carpeta", "Change folder"); Change.Click += ChangeClick;
