@@ -13,8 +13,16 @@ using Xunit;
 namespace GalleDex.Tests {
 public class LauncherWindowTests {
     static readonly string Home = Support.Home;
-    // The window's steps continue on its message loop, as in the program.
-    static void Pump(Task task) { while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(10); } task.GetAwaiter().GetResult(); }
+    // The window's steps continue on this thread, as on the program's message loop (Mono's
+    // WindowsFormsSynchronizationContext posts to the thread that first used one).
+    sealed class Loop : SynchronizationContext {
+        readonly System.Collections.Concurrent.ConcurrentQueue<Action> work = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+        public override void Post(SendOrPostCallback callback, object state) { work.Enqueue(() => callback(state)); }
+        internal void Run() { Action next; while (work.TryDequeue(out next)) next(); }
+    }
+    static void OwnLoop() { WindowsFormsSynchronizationContext.AutoInstall = false; SynchronizationContext.SetSynchronizationContext(new Loop()); }
+    static void Pump(Func<bool> done) { var loop = (Loop)SynchronizationContext.Current; for (int i = 0; i < 3000 && !done(); i++) { Application.DoEvents(); loop.Run(); Thread.Sleep(10); } Assert.True(done()); }
+    static void Pump(Task task) { Pump(() => task.IsCompleted); task.GetAwaiter().GetResult(); }
 
     [Fact]
     public void Opens_in_Spanish_with_the_language_list() {
@@ -75,9 +83,25 @@ public class LauncherWindowTests {
 
     [Fact]
     public void A_changed_install_folder_is_remembered_for_the_next_start() {
-        string folder = Support.Dir();
+        string folder = Support.Dir(); OwnLoop();
         using (var form = new LauncherForm(false, "en")) { Pump(form.UseFolder(folder)); Assert.Equal("Could not connect. Check your connection and select Retry.", form.Status.Text); Assert.Equal("RETRY", form.Main.Text); }
         using (var form = new LauncherForm(false, "en")) Assert.Equal("Folder: " + folder, form.Folder.Text);
+    }
+
+    [Fact]
+    public void Closing_during_a_download_keeps_it_and_closes_once_the_install_has_ended() {
+        string payload = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "datos", "client"), folder = Support.Dir(); OwnLoop();
+        Support.Payload(170, new Dictionary<string, byte[]> { { "Rensarel.exe", Support.Bytes(128 << 20, 1) } }, payload);
+        try {
+            using (var form = new LauncherForm(false, "en")) {
+                Pump(form.UseFolder(folder)); form.Show();
+                Pump(() => form.Status.Text == "Rensarel is ready to install." && form.Main.Enabled); form.Main.PerformClick();
+                Pump(() => form.Status.Text == "Downloading Rensarel…"); form.Close();
+                Assert.False(form.IsDisposed); Assert.Equal("Saving download progress…", form.Status.Text);
+                Pump(() => form.IsDisposed);
+            }
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(folder, ".rensarel-downloads"), "*.part")); Assert.False(File.Exists(Path.Combine(folder, "Rensarel.exe")));
+        } finally { Directory.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "datos"), true); }
     }
 
     [Fact]

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using GalleDex;
@@ -14,13 +15,17 @@ using GalleDex;
 
 namespace GalleDex.Tests {
 /// <summary>
-/// Temporary folders, the launcher's data folder (XDG_DATA_HOME under Mono) and a release key of the tests' own.
+/// Temporary folders, the launcher's data folder (XDG_DATA_HOME under Mono) and the stand-in release key (stubs/release-key.xml).
 /// </summary>
 static class Support {
     internal static readonly string Home = Dir();
-    internal static readonly RSACryptoServiceProvider Key = new RSACryptoServiceProvider(3072) { PersistKeyInCsp = false };
-    internal static readonly string PublicKey = Key.ToXmlString(false);
-    static Support() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home); }
+    internal static readonly RSACryptoServiceProvider Key = new RSACryptoServiceProvider { PersistKeyInCsp = false };
+    internal static readonly string PublicKey = LauncherForm.PublicKey;
+    static Support() {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
+        string folder = AppDomain.CurrentDomain.BaseDirectory; while (!File.Exists(Path.Combine(folder, "stubs", "release-key.xml"))) folder = Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar));
+        Key.FromXmlString(Regex.Replace(File.ReadAllText(Path.Combine(folder, "stubs", "release-key.xml")), "<!--.*?-->", "", RegexOptions.Singleline));
+    }
     internal static string Dir() { string path = Path.Combine(Path.GetTempPath(), "galledex-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(path); return path; }
     internal static string Log { get { string path = Path.Combine(Home, "Rensarel", "launcher.log"); return File.Exists(path) ? File.ReadAllText(path) : ""; } }
     internal static byte[] Sign(byte[] data) { return Key.SignData(data, CryptoConfig.MapNameToOID("SHA256")); }
