@@ -17,7 +17,7 @@ public class LauncherUpdateTests {
         served.Files[LauncherUpdate.Origin + "/launcher/manifest.json"] = raw; served.Files[LauncherUpdate.Origin + "/launcher/manifest.sig"] = Support.Sign(raw); served.Files[LauncherUpdate.Origin + "/launcher/blobs/" + Integrity.Digest(Launcher)] = blob;
         return served;
     }
-    static LauncherUpdate Update(string root, Served served, List<string> started = null) { return new LauncherUpdate(root, Support.PublicKey, 165, null, served, info => started.Add(info.FileName)); }
+    static LauncherUpdate Update(string root, Served served, List<string> started = null) { return new LauncherUpdate(root, LauncherForm.PublicKey, 165, null, served, info => started.Add(info.FileName)); }
 
     [Fact]
     public async Task A_newer_signed_launcher_is_cached_and_handed_to_the_starter() {

@@ -10,7 +10,7 @@ using Xunit;
 namespace GalleDex.Tests {
 public class PlayTests {
     static async Task<UpdateEngine> Installed(string root, byte[] game) {
-        var engine = new UpdateEngine(root, Support.PublicKey, null, new OfflinePayloadHandler(Support.Payload(170, new Dictionary<string, byte[]> { { "Rensarel.exe", game } })));
+        var engine = new UpdateEngine(root, LauncherForm.PublicKey, null, new OfflinePayloadHandler(Support.Payload(170, new Dictionary<string, byte[]> { { "Rensarel.exe", game } })));
         await engine.Check(CancellationToken.None); await engine.Install(CancellationToken.None); return engine;
     }
 

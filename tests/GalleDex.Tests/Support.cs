@@ -20,7 +20,6 @@ namespace GalleDex.Tests {
 static class Support {
     internal static readonly string Home = Dir();
     internal static readonly RSACryptoServiceProvider Key = new RSACryptoServiceProvider { PersistKeyInCsp = false };
-    internal static readonly string PublicKey = LauncherForm.PublicKey;
     static Support() {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
         string folder = AppDomain.CurrentDomain.BaseDirectory; while (!File.Exists(Path.Combine(folder, "stubs", "release-key.xml"))) folder = Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar));

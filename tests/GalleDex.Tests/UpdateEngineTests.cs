@@ -14,7 +14,7 @@ namespace GalleDex.Tests {
 public class UpdateEngineTests {
     static readonly byte[] Game = Support.Bytes(300000, 1), Config = Encoding.ASCII.GetBytes("WIDTH 1280\r\nHEIGHT 720\r\n");
     static Dictionary<string, byte[]> Files(byte[] game) { return new Dictionary<string, byte[]> { { "Rensarel.exe", game }, { "metin2.cfg", Config }, { "data/pack.bin", Support.Bytes(5000, 9) } }; }
-    static UpdateEngine Engine(string root, string payload, HttpMessageHandler handler = null) { return new UpdateEngine(root, Support.PublicKey, null, handler ?? new OfflinePayloadHandler(payload)); }
+    static UpdateEngine Engine(string root, string payload, HttpMessageHandler handler = null) { return new UpdateEngine(root, LauncherForm.PublicKey, null, handler ?? new OfflinePayloadHandler(payload)); }
     static async Task Install(UpdateEngine engine) { await engine.Check(CancellationToken.None); await engine.Install(CancellationToken.None); }
 
     [Fact]
