@@ -124,7 +124,7 @@ public sealed class LauncherForm : Form {
             : error is HttpRequestException || error is OperationCanceledException ? new[] { "No se pudo conectar. Comprueba tu conexión y selecciona Reintentar.", "Could not connect. Check your connection and select Retry." }
             : error is InvalidDataException ? new[] { "La actualización no superó la verificación. Reintenta o contacta con soporte.", "The update did not pass verification. Retry or contact support." }
             : error is UnauthorizedAccessException ? new[] { "No se puede escribir en esta carpeta. Elige otra ubicación.", "This folder is not writable. Choose another location." }
-            : error is IOException ? new[] { "No se pudo completar la operación. Cierra el juego y reintenta.", "Could not complete the operation. Close the game and retry." } : null;
+            : error is IOException || error is System.ComponentModel.Win32Exception ? new[] { "No se pudo completar la operación. Cierra el juego y reintenta.", "Could not complete the operation. Close the game and retry." } : null;
         if (text == null) return false;
         LauncherDiagnostics.Record(error, operation); Set(Status, text[0], text[1]); return true;
     }

@@ -73,7 +73,8 @@ public class LauncherWindowTests {
         var cases = new Dictionary<Exception, string> {
             { new IOException("GAME_RUNNING"), "Close Rensarel before updating or repairing." }, { new IOException("DISK_SPACE"), "Not enough disk space. Choose another folder or free some space." },
             { new HttpRequestException("offline"), connect }, { new TaskCanceledException(), connect }, { new InvalidDataException("Untrusted update signature"), "The update did not pass verification. Retry or contact support." },
-            { new UnauthorizedAccessException(), "This folder is not writable. Choose another location." }, { new IOException("OFFLINE_PAYLOAD_REQUIRED"), "Could not complete the operation. Close the game and retry." } };
+            { new UnauthorizedAccessException(), "This folder is not writable. Choose another location." }, { new IOException("OFFLINE_PAYLOAD_REQUIRED"), "Could not complete the operation. Close the game and retry." },
+            { new System.ComponentModel.Win32Exception(1223), "Could not complete the operation. Close the game and retry." } };
         using (var form = new LauncherForm(true, "en")) {
             foreach (var item in cases) { Assert.True(form.Fail(item.Key, "install")); Assert.Equal(item.Value, form.Status.Text); }
             Assert.False(form.Fail(new ArgumentException("unknown"), "install"));
