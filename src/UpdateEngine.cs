@@ -52,14 +52,14 @@ namespace GalleDex
    // The exclusive lock keeps two installs, or an install and a launch, from overlapping in the
    // same root.
    Ready=false;if(Current==null)throw new InvalidOperationException("Check first");Integrity.RejectReparse(Root);Directory.CreateDirectory(Root);string lockPath=Path.Combine(Root,".rensarel-update.lock");Integrity.RejectReparse(lockPath);using(new FileStream(lockPath,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){
-   var plan=new List<ReleaseFile>();long total=0,size=0;foreach(var item in Current.files)
+   var plan=new List<ReleaseFile>();long total=0,verified=0;foreach(var item in Current.files)
    {
     // Seed files are taken as present once they exist and are never compared with the release, so
     // local changes to them survive.
-    token.ThrowIfCancellationRequested();string dest=Integrity.Target(Root,item.path);Report("verify",item.path,size,Current.files.Count);bool ready=item.seed&&File.Exists(dest);
+    token.ThrowIfCancellationRequested();string dest=Integrity.Target(Root,item.path);Report("verify",item.path,verified,Current.files.Count);bool ready=item.seed&&File.Exists(dest);
     // Only a file whose length already matches is hashed. A mismatched length goes straight into
     // the plan without a read.
-    if(!ready&&File.Exists(dest)&&new FileInfo(dest).Length==item.size)ready=await Task.Run(()=>Integrity.FileDigest(dest)==item.sha256,token).ConfigureAwait(false);if(!ready){plan.Add(item);total=checked(total+item.size);}size++;
+    if(!ready&&File.Exists(dest)&&new FileInfo(dest).Length==item.size)ready=await Task.Run(()=>Integrity.FileDigest(dest)==item.sha256,token).ConfigureAwait(false);if(!ready){plan.Add(item);total=checked(total+item.size);}verified++;
    }
    // If the game is running, nothing may be replaced. Startup is still allowed when every file
    // already matches.
@@ -96,7 +96,7 @@ namespace GalleDex
   }
   public void Launch()
   {
-   if(!Ready||Current==null)throw new InvalidOperationException("Client not ready");string lockPath=Path.Combine(Root,".rensarel-update.lock");Integrity.RejectReparse(lockPath);using(var shared=new FileStream(lockPath,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){
+   if(!Ready||Current==null)throw new InvalidOperationException("Client not ready");string lockPath=Path.Combine(Root,".rensarel-update.lock");Integrity.RejectReparse(lockPath);using(var exclusive=new FileStream(lockPath,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){
    // The stream stays open with read-only sharing while the executable is hashed and started, so
    // the checked file cannot be rewritten in between.
    var item=Current.files.Find(x=>x.path==Current.entry);string exe=Integrity.Target(Root,Current.entry);using(var stream=new FileStream(exe,FileMode.Open,FileAccess.Read,FileShare.Read)){ if(stream.Length!=item.size||Integrity.FileDigest(exe)!=item.sha256){Ready=false;throw new InvalidDataException("Executable changed");}using(var process=startGame(new ProcessStartInfo(exe){WorkingDirectory=Root,UseShellExecute=true,Verb="open"})){if(process==null)throw new IOException("GAME_START_FAILED");}}}
