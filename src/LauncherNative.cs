@@ -123,7 +123,7 @@ public sealed class OfflinePayloadHandler:HttpMessageHandler {
    // closes the file. With start 400 on a 1000-byte file, the response is 206 with Content-Length
    // 600 and Content-Range "bytes 400-999/1000". A request without a Range header gets 200 and the
    // full length.
-   stream.Position=start;response=new HttpResponseMessage((System.Net.HttpStatusCode)(start>0?206:200));response.Content=new StreamContent(stream,131072);response.Content.Headers.ContentLength=length-start;if(start>0)response.Content.Headers.ContentRange=new ContentRangeHeaderValue(start,length-1,length);stream=null;return System.Threading.Tasks.Task.FromResult(response);
+   stream.Position=start;response=new HttpResponseMessage(start>0?System.Net.HttpStatusCode.PartialContent:System.Net.HttpStatusCode.OK);response.Content=new StreamContent(stream,131072);response.Content.Headers.ContentLength=length-start;if(start>0)response.Content.Headers.ContentRange=new ContentRangeHeaderValue(start,length-1,length);stream=null;return System.Threading.Tasks.Task.FromResult(response);
   } finally {if(stream!=null)stream.Dispose();}
  }
 }
