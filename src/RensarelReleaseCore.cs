@@ -70,8 +70,7 @@ namespace GalleDex
    {
     rsa.PersistKeyInCsp=false;
     rsa.FromXmlString(publicKey);
-    object oid=CryptoConfig.MapNameToOID("SHA256");
-    if (!rsa.VerifyData(bytes,oid,signature))
+    if (!rsa.VerifyData(bytes,CryptoConfig.MapNameToOID("SHA256"),signature))
      throw new InvalidDataException("Untrusted update signature");
    }
    Release release=Json().Deserialize<Release>(
