@@ -136,7 +136,7 @@ public sealed class LauncherForm : Form {
             case "validate": Set(Status, "Verificando la descarga…", "Verifying the download…"); break;
             case "ready": Ready(); break;
         }
-        bar.Value = progress.Total > 0 ? (int)Math.Min(1000, progress.Done * 1000 / progress.Total) : 0;
+        bar.Value = progress.Total > 0 ? (int)Math.Min(bar.Maximum, progress.Done * bar.Maximum / progress.Total) : 0;
     }
     async void MainClick(object sender, EventArgs e) {
         switch (((string[])Main.Tag)[1]) {
